@@ -42,10 +42,9 @@ namespace CydeRex
                         return -1;
                     }
 
-                    // Ids are split on commas only and compared exactly, so spaces in the setting
-                    // become part of an id. A missing key makes Split throw; Main catches that and
-                    // returns -1.
-                    _supplierIds = ConfigurationManager.AppSettings["KeepSuppliers"].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                    // Ids are split on commas and trimmed, as the supplier codes read from records
+                    // are. A missing key makes Split throw; Main catches that and returns -1.
+                    _supplierIds = ConfigurationManager.AppSettings["KeepSuppliers"].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
                     if (_supplierIds.Count == 0)
                     {
                         Log.Error("No supplier ids configured in 'KeepSuppliers' config file entry");
@@ -165,6 +164,7 @@ namespace CydeRex
         static void ProcessFile(FileSystemInfo f)
         {
             string filteredZipPath = null;
+            List<string> filteredPaths = new List<string>();
             Log.Debug("Processing {0}:", f.FullName);
             using (ZipFile zip = ZipFile.Read(f.FullName))
             {
@@ -246,8 +246,9 @@ namespace CydeRex
                                     else if (line.StartsWith("*TRAILER"))
                                     {
                                         // The trailer ends the last buffered section, which is
-                                        // written only if it kept at least one record.
-                                        if (sectionKept > 0) // write out default
+                                        // written if it kept at least one record or, as at a
+                                        // header, if its name is blank.
+                                        if (sectionKept > 0 || section?.Trim() == "") // write out default
                                         {
                                             sw.Write(sb.ToString());
                                             Log.Debug("KEPT {0:n0}, skipped {1:n0} from {2}", sectionKept, sectionSkipped, sectionHeader);
@@ -425,12 +426,15 @@ namespace CydeRex
                         Log.Warning("deleting {0} because all records were skipped", filteredZipPath);
                         File.Delete(filteredZipPath);
                     }
+                    else
+                    {
+                        filteredPaths.Add(filteredZipPath);
+                    }
                 }
             }
-            // filteredZipPath holds the path from the last entry in the loop. If that file was
-            // deleted because nothing was kept, no new zip is written, but the original is still
-            // archived below.
-            if (File.Exists(filteredZipPath))
+            // filteredPaths holds the text file of every entry that kept records. If there is
+            // none, no new zip is written, but the original is still archived below.
+            if (filteredPaths.Count > 0)
             {
                 // The new zip takes the source zip's name. Any older zip with that name left in
                 // FilteredDir is replaced.
@@ -446,11 +450,13 @@ namespace CydeRex
                     z2.CompressionLevel = CompressionLevel.Default;
                     // -1 turns off DotNetZip's parallel deflate for this archive.
                     z2.ParallelDeflateThreshold = -1;
-                    // An empty directory path puts the text file at the root of the archive.
-                    z2.AddFile(filteredZipPath, "");
+                    // An empty directory path puts each text file at the root of the archive.
+                    foreach (string path in filteredPaths)
+                        z2.AddFile(path, "");
                     z2.Save();
                 }
-                File.Delete(filteredZipPath);
+                foreach (string path in filteredPaths)
+                    File.Delete(path);
             }
 
             // The original is moved only after filtering succeeds. If an exception happens

@@ -94,9 +94,15 @@ namespace CydeRex.Tests
                 Assert.Empty(Directory.GetFiles(install.Hostproc));
 
                 install.AddLoader();
-                install.AddZip("a.zip", "a.txt", Section("ADDRPLPRODNT", "note").Concat(Trailer).ToArray());
+                string[] note = Section("ADDRPLPRODNT", "note").Concat(Trailer).ToArray();
+                install.AddZip("a.zip", "a.txt", note);
+                install.AddZip("a.zip", "b.txt", note);
                 Assert.Equal(0, install.Run(out output));
                 Assert.True(File.Exists(Path.Combine(install.Original, "a.zip.1")));
+                // Every entry of a multi-entry zip goes into the filtered zip, none stays loose.
+                Assert.Equal(new[] { "a.zip" }, Directory.GetFiles(install.Filtered).Select(Path.GetFileName));
+                using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(install.Filtered, "a.zip")))
+                    Assert.Equal(new[] { "a.txt", "b.txt" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n));
                 int processed = output.IndexOf("1 files processed");
                 Assert.True(processed > 0 && output.IndexOf("CTS_Hostproc stand-in ran in " + install.Bin) > processed, output);
             }

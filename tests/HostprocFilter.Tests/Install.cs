@@ -91,9 +91,12 @@ namespace CydeRex.Tests
             File.Copy(Path.Combine(repo, "stubs", "CTS_Hostproc.exe"), Path.Combine(Bin, "CTS_Hostproc.exe"));
         }
 
+        /// <summary>
+        /// Adds entry to the zip name in Hostproc, creating the zip when it is not there.
+        /// </summary>
         public void AddZip(string name, string entry, string[] lines)
         {
-            using (ZipArchive zip = ZipFile.Open(Path.Combine(Hostproc, name), ZipArchiveMode.Create))
+            using (ZipArchive zip = ZipFile.Open(Path.Combine(Hostproc, name), ZipArchiveMode.Update))
             using (StreamWriter w = new StreamWriter(zip.CreateEntry(entry).Open()))
             {
                 foreach (string line in lines)
