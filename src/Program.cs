@@ -118,10 +118,10 @@ namespace CydeRex
                 if (filesProcessed > 0)
                 {
                     // The loader is expected in the same directory as this executable.
-                    string myDir = Assembly.GetEntryAssembly().Location;
-                    string myPath = Path.GetDirectoryName(myDir);
+                    string myPath = Assembly.GetEntryAssembly().Location;
+                    string myDir = Path.GetDirectoryName(myPath);
 
-                    string cts_hostproc_path = Path.Combine(myPath, @"CTS_Hostproc.exe");
+                    string cts_hostproc_path = Path.Combine(myDir, @"CTS_Hostproc.exe");
                     if (!File.Exists(cts_hostproc_path))
                     {
                         Log.Warning("{0} not found", cts_hostproc_path);
@@ -163,7 +163,7 @@ namespace CydeRex
 
         static void ProcessFile(FileSystemInfo f)
         {
-            string filteredZipPath = null;
+            string filteredPath = null;
             List<string> filteredPaths = new List<string>();
             Log.Debug("Processing {0}:", f.FullName);
             using (ZipFile zip = ZipFile.Read(f.FullName))
@@ -176,11 +176,11 @@ namespace CydeRex
                     // Each zip entry is written as a plain text file in FilteredDir under its own
                     // entry name. The check below throws before anything is created if that name
                     // would land outside FilteredDir.
-                    filteredZipPath = Path.Combine(_filteredDir, e.FileName);
-                    EnsureInsideDirectory(_filteredDir, filteredZipPath);
-                    using (StreamWriter sw = File.CreateText(filteredZipPath))
+                    filteredPath = Path.Combine(_filteredDir, e.FileName);
+                    EnsureInsideDirectory(_filteredDir, filteredPath);
+                    using (StreamWriter sw = File.CreateText(filteredPath))
                     {
-                        Log.Debug("filtering to {0}", filteredZipPath);
+                        Log.Debug("filtering to {0}", filteredPath);
                         using (MemoryStream ms = new MemoryStream())
                         {
                             e.Extract(ms);
@@ -417,18 +417,18 @@ namespace CydeRex
                             }
                         }
                     }
-                    Log.Debug("kept {0:n0}, skipped {1:n0} for entire file {2}", kept, skipped, filteredZipPath);
+                    Log.Debug("kept {0:n0}, skipped {1:n0} for entire file {2}", kept, skipped, filteredPath);
                     // kept counts every record written for this entry, including sections copied
                     // regardless of supplier. The text file is removed only when the entry yielded
                     // no records at all.
                     if (kept == 0)
                     {
-                        Log.Warning("deleting {0} because all records were skipped", filteredZipPath);
-                        File.Delete(filteredZipPath);
+                        Log.Warning("deleting {0} because all records were skipped", filteredPath);
+                        File.Delete(filteredPath);
                     }
                     else
                     {
-                        filteredPaths.Add(filteredZipPath);
+                        filteredPaths.Add(filteredPath);
                     }
                 }
             }
