@@ -132,7 +132,7 @@ namespace CydeRex
                         using (Process p = new Process())
                         {
                             p.StartInfo = new ProcessStartInfo(cts_hostproc_path);
-                            bool started = p.Start();
+                            p.Start();
                             // This blocks until the loader exits, so this process stays running
                             // for the whole load. The loader's exit code is not checked, and 0 is
                             // returned either way.
@@ -467,11 +467,11 @@ namespace CydeRex
                 // Existing archives are never overwritten. For example, if "a.zip" and "a.zip.1"
                 // are both present, this one becomes "a.zip.2".
                 int i = 1;
-                while (File.Exists($"{originalPath}.{i:g0}"))
+                while (File.Exists($"{originalPath}.{i}"))
                 {
                     i++;
                 }
-                originalPath = $"{originalPath}.{i:g0}";
+                originalPath = $"{originalPath}.{i}";
             }
 
             File.Move(f.FullName, originalPath);
