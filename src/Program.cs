@@ -163,7 +163,6 @@ namespace CydeRex
 
         static void ProcessFile(FileSystemInfo f)
         {
-            string filteredPath = null;
             List<string> filteredPaths = new List<string>();
             Log.Debug("Processing {0}:", f.FullName);
             using (ZipFile zip = ZipFile.Read(f.FullName))
@@ -176,7 +175,7 @@ namespace CydeRex
                     // Each zip entry is written as a plain text file in FilteredDir under its own
                     // entry name. The check below throws before anything is created if that name
                     // would land outside FilteredDir.
-                    filteredPath = Path.Combine(_filteredDir, e.FileName);
+                    string filteredPath = Path.Combine(_filteredDir, e.FileName);
                     EnsureInsideDirectory(_filteredDir, filteredPath);
                     using (StreamWriter sw = File.CreateText(filteredPath))
                     {
